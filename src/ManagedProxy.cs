@@ -1,0 +1,115 @@
+using System;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using boost;
+using std;
+
+/// <summary>
+/// Holds a managed object through a GCHandle whose address is kept as a raw pointer for native
+/// callers.
+/// </summary>
+unsafe class ManagedProxy : ManagedProxyBase
+{
+    private void* ptr2ManagedObject_;
+    private bool script_;
+    private fox.api.IFormula* formula_;
+
+    /// <summary>
+    /// Static and shared. FormulaForm.FormThread reads it, so it must be set before any form is
+    /// created.
+    /// </summary>
+    public static fox.api.Application app_;
+    public static bool bDebug_ = false;
+
+    /// <summary>
+    /// Frees the handle once and nulls the pointer, so a second call does nothing.
+    /// </summary>
+    public void release()
+    {
+        var localPtr = ptr2ManagedObject_;
+        if (localPtr != null)
+        {
+            var objectPtr = new IntPtr(localPtr);
+            var handle = GCHandle.FromIntPtr(objectPtr);
+
+            handle.Free();
+
+            ptr2ManagedObject_ = null;
+        }
+    }
+
+    public void* nativePointer()
+    {
+        return ptr2ManagedObject_;
+    }
+
+    public bool IsScript()
+    {
+        return script_;
+    }
+
+    public void SetIsScript( bool b)
+    {
+        script_ = b;
+    }
+
+    protected override Type getManagedType()
+    {
+        // Needs a live handle: after release the pointer is zero and GCHandle.FromIntPtr throws.
+        var proxyPtr = new IntPtr(ptr2ManagedObject_);
+        var proxyObject = GCHandle.FromIntPtr(proxyPtr);
+
+        var tableType = proxyObject.Target.GetType();
+
+        return tableType;
+    }
+
+    public void SetIFormula( fox.api.IFormula* p )
+    {
+        formula_ = p;
+    }
+
+    public fox.api.IFormula* GetFormula()
+    {
+        return formula_;
+    }
+
+    protected override object invokeFunction(string functionName, object[] @params, BindingFlags bindingFlags)
+    {
+        var proxyPtr = new IntPtr(ptr2ManagedObject_);
+        var proxyObject = GCHandle.FromIntPtr(proxyPtr);
+        var tableInst = proxyObject.Target;
+
+        var proxyPtr2 = new IntPtr(ptr2ManagedObject_);
+        var proxyObject2 = GCHandle.FromIntPtr(proxyPtr2);
+
+        var size = proxyObject2.Target.GetType();
+
+        // Instance, Static and FlattenHierarchy let the name resolve to instance or inherited
+        // static members. The target is ignored for static ones.
+        var returnValue = size.InvokeMember(functionName,
+
+                bindingFlags | BindingFlags.Instance | BindingFlags.Public |
+                               BindingFlags.Static | BindingFlags.FlattenHierarchy,
+                null,
+                tableInst,
+                @params);
+
+        return returnValue;
+    }
+
+    private object instance()
+    {
+        var proxyInstHandle = new IntPtr(ptr2ManagedObject_);
+        var proxyObject = GCHandle.FromIntPtr(proxyInstHandle);
+        var tableObject = proxyObject.Target;
+        return tableObject;
+    }
+
+    private void* nativePointerFromManagedObject(object instance)
+    {
+        // Allocates a new normal handle on every call. It stays alive until freed, as in release.
+        var objectPtr = GCHandle.ToIntPtr(GCHandle.Alloc(instance));
+        return objectPtr.ToPointer();
+    }
+}

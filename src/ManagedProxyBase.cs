@@ -1,0 +1,277 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using std;
+using boost;
+using System.Linq;
+using System.IO;
+using System.Diagnostics;
+using System.Text.RegularExpressions;
+
+abstract unsafe partial class ManagedProxyBase : IDisposable
+{
+    protected IDictionary<string, object[]> dicParams_;
+
+    /// <summary>
+    /// The converted value becomes the single argument of the property setter.
+    /// </summary>
+    public void setProperty(basic_string* propertyName, any* value)
+    {
+        var paramValue = new object[] { Module1.toObject(value) };
+        invokeFunction(new string(propertyName->c_str()), paramValue, BindingFlags.SetProperty | BindingFlags.Public);
+    }
+
+    /// <summary>
+    /// Writes the getter's result into the caller's any.
+    /// </summary>
+    public void getProperty(basic_string* propertyName, any* value)
+    {
+        var funcName = new string(propertyName->c_str());
+        var returnValue = invokeFunction(funcName, null, BindingFlags.GetProperty | BindingFlags.Public);
+        Module1.toAny(returnValue, value, 0);
+    }
+
+    /// <summary>
+    /// Reads the first two 32-bit words as the start and end addresses of contiguous 4-byte any
+    /// slots. For example, start 0x1000 and end 0x1010 give 16 bytes, so 4 elements.
+    /// </summary>
+    public static object[] cliArrayFromAnyArray(deque* anyArray)
+    {
+        var first = *(int*)anyArray;
+        var size = (*(int*)((byte*)anyArray + 4) - first) >> 2;
+        var result = new object[size];
+        int idx = 0;
+        while (idx < size)
+        {
+            var p = (any*)(first + idx * 4);
+            result[idx] = Module1.toObject(p);
+            ++idx;
+        }
+
+        return result;
+    }
+
+    protected abstract object invokeFunction(string functionName, object[] @params, BindingFlags bindingFlags);
+
+    protected abstract Type getManagedType();
+
+    public static string locateAssembly(string dllFilename)
+    {
+        var FmlDllFolderName = "fmldll";
+        var fileInfo = new FileInfo(dllFilename);
+        if (!fileInfo.Exists)
+        {
+            var path = Path.Combine(FmlDllFolderName, fileInfo.Name);
+            if (!File.Exists(path))
+            {
+                path = Path.Combine(new FileInfo(System.Reflection.Assembly.GetExecutingAssembly().Location).DirectoryName, path);     //程序当前目录
+                if (!File.Exists(path))
+                {
+                    throw new DllNotFoundException(path);
+                }
+            }
+
+            return path;
+        }
+
+        return dllFilename;
+    }
+
+    /// <summary>
+    /// Copies out and ref results back into the native any slots at the same positions. params must
+    /// be the array that was passed to the invocation, because reflection writes byref results into
+    /// it.
+    /// </summary>
+    public static void retrieveOutputParameters(MethodInfo functionInfo, object[] @params, deque* inputParams)
+    {
+        var paramEtor = functionInfo.GetParameters().GetEnumerator();        
+        while (paramEtor.MoveNext())
+        {
+            var value = (ParameterInfo)paramEtor.Current;
+            if ((value.IsOut || value.ParameterType.IsByRef) && !value.IsRetval)
+            {
+                // Each slot is 4 bytes from the deque's start address, as in cliArrayFromAnyArray.
+                var anyValue = (any*)(*(int*)inputParams + value.Position * 4);
+                Module1.toAny(@params[value.Position], anyValue, 0);
+            }
+        }
+    }
+
+    /// <summary>
+    /// A case-insensitive ".dll" suffix loads a file. Any other text is treated as script source.
+    /// </summary>
+    public static Type getTypeFromFile(string dllFilename, string typeName, string fmlName)
+    {
+        if (dllFilename.EndsWith(".dll", StringComparison.InvariantCultureIgnoreCase))
+        {
+            return Assembly.LoadFrom(locateAssembly(dllFilename)).GetType(typeName);
+        }
+        else
+        {
+            return getTypeFromString(dllFilename, typeName, fmlName);
+        }
+    }
+    #region 接受外部程序集
+
+    /// <summary>
+    /// Matches "using" (any case) plus whitespace up to the end of the line, splits on ';' and
+    /// re-adds ';' to each non-empty piece. For example, "using A; using B;" gives "using A;" and "
+    /// using B;".
+    /// </summary>
+    public static string[] ParseUsing(string strScript)
+    {
+        List<string> all_using = new List<string>();
+        System.Text.RegularExpressions.Regex re = new System.Text.RegularExpressions.Regex(@"using(\s)+.+", RegexOptions.IgnoreCase);
+        MatchCollection matchCollection = re.Matches(strScript);
+        for (int j = 0; j < matchCollection.Count; j++)
+        {
+            string all_using_str = matchCollection[j].ToString();
+            string[] all_Using = all_using_str.Split(new char[] { ';' });
+            for (int i = 0; i < all_Using.Length; i++)
+            {
+                if (all_Using[i] != "" && all_Using[i] != ";")
+                {
+                    all_using.Add(all_Using[i]+";");
+
+                }
+            }
+        }
+        return all_using.ToArray();
+    }
+    /// <summary>
+    /// Each entry is the whole matched line, keyword included, up to the end of the line.
+    /// </summary>
+    public static string[] ParseAndRemoveImport(string strScript)
+    {
+        System.Text.RegularExpressions.Regex import = new System.Text.RegularExpressions.Regex(@"import(\s)+.+", RegexOptions.IgnoreCase);
+        MatchCollection import_cl = import.Matches(strScript);
+        string[] external_Paths = new string[import_cl.Count];//存储外部dll 地址
+        string impor;
+        for (int i = 0; i < import_cl.Count; i++)
+        {
+            impor = import_cl[i].ToString();
+            external_Paths[i] = impor;
+            strScript = strScript.Replace(impor, "");
+        }
+        return external_Paths;
+    }
+
+    /// <summary>
+    /// 根据脚本判断其模式；方法调用脚本 或 脚本片段
+    /// </summary>
+    /// <param name="strScript"></param>
+    /// <returns></returns>
+    public static bool IsFunctionScriptMode(string strScript)
+    {
+        // True when the script contains "Formula" (any case) followed by five or more digits, e.g.
+        // "formula12345".
+        System.Text.RegularExpressions.Regex import_re = new System.Text.RegularExpressions.Regex(@"Formula\d{5,}", RegexOptions.IgnoreCase);
+        MatchCollection import_cl = import_re.Matches(strScript);
+        if (import_cl.Count > 0)
+            return true;
+        else
+            return false;
+    }
+    /// <summary>
+    /// Counts as managed when an assembly name can be read. Otherwise it falls back to a
+    /// case-sensitive "Lib.dll" suffix, the name CallTlbImp produces.
+    /// </summary>
+    public static bool IsManagedDll(string strDll)
+    {
+        try
+        {
+            return System.Reflection.AssemblyName.GetAssemblyName(strDll).Name.Length > 0;
+        }
+        catch (Exception)
+        {
+        }
+        return strDll.EndsWith("Lib.dll");
+
+    }
+    /// <summary>
+    /// Runs regsvr32 silently and waits for it to finish. The result depends only on the "Lib.dll"
+    /// suffix, not on whether registration worked.
+    /// </summary>
+    public static bool RegSvr32(string strDll)
+    {
+        try
+        {
+            Process pro = new Process();
+            pro.StartInfo.FileName = "Regsvr32.exe";
+            String str = "\"";
+            pro.StartInfo.Arguments = "/s " + str + strDll + str;
+            pro.StartInfo.CreateNoWindow = true;
+            pro.StartInfo.UseShellExecute = false;
+            pro.Start();
+            pro.WaitForExit();
+        }
+        catch (Exception)
+        {
+        }
+        return strDll.EndsWith("Lib.dll");
+    }
+    public static string CallTlbImp(string strDll)
+    {
+        try
+        {
+            String strTlbImpDll = ManagedProxyBase.GetAppPath() + "\\" + Path.GetFileName(strDll);
+            strTlbImpDll = strTlbImpDll.Replace(".dll", "Lib.dll");
+            if (File.Exists(strTlbImpDll))
+                return strTlbImpDll;
+            ManagedProxyBase.RegSvr32(strDll);
+            Process pro = new Process();
+            pro.StartInfo.FileName = ManagedProxyBase.GetAppPath() + "\\tlbimp.exe";
+            String str = "\"";
+            pro.StartInfo.Arguments = str + strDll + str + " /out:" + str + strTlbImpDll + str;
+            pro.StartInfo.CreateNoWindow = true;
+            pro.StartInfo.UseShellExecute = false;
+            pro.Start();
+            pro.WaitForExit();
+            if (File.Exists(strTlbImpDll))
+            {
+                return strTlbImpDll;
+            }
+        }
+        catch (Exception)
+        {
+        }
+        return "";
+    }
+    public static String GetAppPath()
+    {
+        // CodeBase is unescaped so that characters such as spaces come back in the folder path.
+        return Path.GetDirectoryName(System.Uri.UnescapeDataString(new UriBuilder(System.Reflection.Assembly.GetExecutingAssembly().CodeBase).Path));
+    }
+    /// <summary>
+    /// A path containing ":\" after its first character is returned as is. Otherwise it searches
+    /// the formula's folder, then app\fmldll, then the app folder. If nothing is found it returns
+    /// the input unchanged rather than throwing.
+    /// </summary>
+    public static string SearchDllFormApp(string strDll, string strFmlPathName)
+    {
+        String strNewDllFile;
+        if (strDll.IndexOf(":\\") > 0)
+            return strDll;
+        strNewDllFile = Path.GetDirectoryName(strFmlPathName) + "\\" + strDll;
+        if (File.Exists(strNewDllFile))
+            return strNewDllFile;
+        strNewDllFile = GetAppPath() + "\\fmldll\\" + strDll;
+        if (File.Exists(strNewDllFile))
+            return strNewDllFile;
+        strNewDllFile = GetAppPath() + "\\" + strDll;
+        if (File.Exists(strNewDllFile))
+            return strNewDllFile;
+        return strDll;
+    }
+    #endregion
+
+    protected virtual void Dispose(bool disposing)
+    {
+    }
+
+    public void Dispose()
+    {
+        this.Dispose(true);
+        GC.SuppressFinalize(this);
+    }
+}
