@@ -22,6 +22,16 @@ unsafe class ManagedProxy : ManagedProxyBase
     public static bool bDebug_ = false;
 
     /// <summary>
+    /// Makes an instance of typeName from the DLL or script, with the converted constructor
+    /// arguments.
+    /// </summary>
+    public ManagedProxy(basic_string* dllFilename, basic_string* typeName, basic_string* fmlName, deque* @params)
+    {
+        var managedType = getTypeFromFile(new string(dllFilename->c_str()), new string(typeName->c_str()), new string(fmlName->c_str()));
+        ptr2ManagedObject_ = nativePointerFromManagedObject(Activator.CreateInstance(managedType, cliArrayFromAnyArray(@params)));
+    }
+
+    /// <summary>
     /// Frees the handle once and nulls the pointer, so a second call does nothing.
     /// </summary>
     public void release()

@@ -32,6 +32,21 @@ abstract unsafe partial class ManagedProxyBase : IDisposable
     }
 
     /// <summary>
+    /// Calls the method with the converted arguments, copies out and ref results back into their
+    /// slots and writes the return value into the caller's any.
+    /// </summary>
+    public void invoke(basic_string* functionName, deque* @params, any* result)
+    {
+        var funcName = new string(functionName->c_str());
+        var paramValue = cliArrayFromAnyArray(@params);
+        var returnValue = invokeFunction(funcName, paramValue, BindingFlags.InvokeMethod | BindingFlags.Public);
+        var functionInfo = getManagedType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.Static | BindingFlags.FlattenHierarchy)
+            .First(m => m.Name == funcName && m.GetParameters().Length == paramValue.Length);
+        retrieveOutputParameters(functionInfo, paramValue, @params);
+        Module1.toAny(returnValue, result, 0);
+    }
+
+    /// <summary>
     /// Reads the first two 32-bit words as the start and end addresses of contiguous 4-byte any
     /// slots. For example, start 0x1000 and end 0x1010 give 16 bytes, so 4 elements.
     /// </summary>
@@ -110,6 +125,39 @@ abstract unsafe partial class ManagedProxyBase : IDisposable
         {
             return getTypeFromString(dllFilename, typeName, fmlName);
         }
+    }
+
+    /// <summary>
+    /// Compiles the script in memory. Each "import x.dll" line is taken out and x.dll referenced.
+    /// A script in function mode is a whole file; any other is the body of a Formula class named
+    /// typeName, with its using lines on top.
+    /// </summary>
+    public static Type getTypeFromString(string strScript, string typeName, string fmlName)
+    {
+        var parameters = new System.CodeDom.Compiler.CompilerParameters(new[] { "System.dll", "System.Drawing.dll", "System.Windows.Forms.dll", Assembly.GetExecutingAssembly().Location });
+        parameters.GenerateInMemory = true;
+        foreach (var import in ParseAndRemoveImport(strScript))
+        {
+            strScript = strScript.Replace(import, "");
+            var dll = SearchDllFormApp(import.Substring("import".Length).Trim(), fmlName);
+            parameters.ReferencedAssemblies.Add(IsManagedDll(dll) ? dll : CallTlbImp(dll));
+        }
+        if (!IsFunctionScriptMode(strScript))
+        {
+            var usings = ParseUsing(strScript);
+            foreach (var line in usings)
+            {
+                strScript = strScript.Replace(line, "");
+            }
+            strScript = string.Join(Environment.NewLine, usings) + Environment.NewLine +
+                "public class " + typeName + " : fox.api.Formula" + Environment.NewLine + "{" + Environment.NewLine + strScript + Environment.NewLine + "}";
+        }
+        var results = new Microsoft.CSharp.CSharpCodeProvider().CompileAssemblyFromSource(parameters, strScript);
+        if (results.Errors.HasErrors)
+        {
+            throw new InvalidOperationException(string.Join(Environment.NewLine, results.Errors.Cast<System.CodeDom.Compiler.CompilerError>().Where(e => !e.IsWarning)));
+        }
+        return results.CompiledAssembly.GetType(typeName);
     }
     #region 接受外部程序集
 

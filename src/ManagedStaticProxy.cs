@@ -1,9 +1,15 @@
 using System;
 using System.Reflection;
+using std;
 
 unsafe class ManagedStaticProxy : ManagedProxyBase
 {
     private Type managedType_;
+
+    public ManagedStaticProxy(basic_string* dllFilename, basic_string* typeName, basic_string* fmlName)
+    {
+        managedType_ = getTypeFromFile(new string(dllFilename->c_str()), new string(typeName->c_str()), new string(fmlName->c_str()));
+    }
 
     protected override Type getManagedType()
     {

@@ -62,5 +62,21 @@ namespace fox.api
         {
             return GetHistoryData(longCode, period, split, null, null);
         }
+
+        /// <summary>
+        /// Keeps the host's bars whose time lies between the two bounds, both included. A null
+        /// bound leaves that side open.
+        /// </summary>
+        public List<HistoryData> GetHistoryData( string longCode, PeriodType period, SplitType split, ValueType beginTime, ValueType endTime )
+        {
+            return _IApplication->GetHistoryData(longCode, period, split).FindAll(data =>
+                (beginTime == null || System.Collections.Comparer.Default.Compare(data.time, beginTime) >= 0) &&
+                (endTime == null || System.Collections.Comparer.Default.Compare(data.time, endTime) <= 0));
+        }
+
+        public void WriteLog( string line )
+        {
+            _IApplication->WriteLog(line);
+        }
 	}
 }

@@ -1,0 +1,73 @@
+using System;
+using System.IO;
+using System.Runtime.InteropServices;
+using System.Threading;
+using fox.api;
+using Xunit;
+
+public unsafe class ApiTests
+{
+    static Application NewApplication()
+    {
+        return new Application((IApplication*)Marshal.AllocHGlobal(sizeof(IApplication)));
+    }
+
+    [Fact]
+    public void ConsoleOutputReachesTheHostsLogInDebugMode()
+    {
+        var output = Console.Out;
+        var error = Console.Error;
+        var log = new StringWriter();
+        try
+        {
+            Console.SetError(log);
+            NewApplication().SetDebugMode(true);
+            Console.WriteLine("from the formula");
+        }
+        finally
+        {
+            Console.SetOut(output);
+            Console.SetError(error);
+        }
+        Assert.Equal("from the formula" + Environment.NewLine, log.ToString());
+    }
+
+    [Fact]
+    public void GetHistoryDataKeepsTheBarsWithinTheBounds()
+    {
+        var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+        Directory.CreateDirectory(Path.Combine(folder, "history"));
+        File.WriteAllLines(Path.Combine(folder, "history", "SZ000001_DC_MIN5.csv"), new[] {
+            "2026-01-05 09:35,1,2,0.5,1.5,100,150,1.5,0",
+            "2026-01-05 09:40,1.5,2.5,1,2,200,400,2,0",
+            "2026-01-05 09:45,2,3,1.5,2.5,300,750,2.5,7" });
+        var current = Environment.CurrentDirectory;
+        try
+        {
+            Environment.CurrentDirectory = folder;
+            var app = NewApplication();
+            var all = app.GetHistoryData("SZ000001", PeriodType.DC_MIN5, SplitType.ST_NOT);
+            Assert.Equal(3, all.Count);
+            Assert.Equal(new DateTime(2026, 1, 5, 9, 45, 0), all[2].time);
+            Assert.Equal(new[] { 2f, 3f, 1.5f, 2.5f, 300f, 750f, 2.5f, 7f }, new[] { all[2].open, all[2].hight, all[2].low, all[2].close, all[2].vol, all[2].amount, all[2].settle, all[2].OpenInterest });
+
+            Assert.Equal(2, app.GetHistoryData("SZ000001", PeriodType.DC_MIN5, SplitType.ST_NOT, new DateTime(2026, 1, 5, 9, 40, 0), null).Count);
+            var between = app.GetHistoryData("SZ000001", PeriodType.DC_MIN5, SplitType.ST_NOT, new DateTime(2026, 1, 5, 9, 36, 0), new DateTime(2026, 1, 5, 9, 40, 0));
+            Assert.Equal(2f, Assert.Single(between).close);
+        }
+        finally
+        {
+            Environment.CurrentDirectory = current;
+        }
+    }
+
+    [Fact]
+    public void BindInfoPanelManagedLinksBothWays()
+    {
+        var formula = new Formula();
+        var panel = new InfoPanelControl();
+        formula.BindInfoPanelManaged(panel);
+        Assert.Same(panel, formula.InfoPanel);
+        Assert.Same(formula, panel.Formula);
+    }
+}
