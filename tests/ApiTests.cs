@@ -70,4 +70,34 @@ public unsafe class ApiTests
         Assert.Same(panel, formula.InfoPanel);
         Assert.Same(formula, panel.Formula);
     }
+
+    [Fact]
+    public void ExampleHostLoadsBindsSetsGetsAndCalls()
+    {
+        var output = Console.Out;
+        var error = Console.Error;
+        var current = Environment.CurrentDirectory;
+        var printed = new StringWriter();
+        var log = new StringWriter();
+        int done, failed;
+        try
+        {
+            Environment.CurrentDirectory = ManagedProxyBase.GetAppPath();
+            Console.SetOut(printed);
+            Console.SetError(log);
+            done = Program.Main(new[] { "MovingAverage.fml", "MovingAverage", "Code=SH600000", "Code", "Average(3)" });
+            failed = Program.Main(new[] { "MovingAverage.fml", "MovingAverage", "Missing" });
+        }
+        finally
+        {
+            Environment.CurrentDirectory = current;
+            Console.SetOut(output);
+            Console.SetError(error);
+        }
+        Assert.Equal(0, done);
+        Assert.Equal("Code=SH600000\nCode = SH600000\nAverage(3) = " + (10.2f + 10.6f + 11.2f) / 3 + "\n", printed.ToString().Replace(Environment.NewLine, "\n"));
+        Assert.Contains("Average of the last 3 closes of SH600000", log.ToString());
+        Assert.Equal(1, failed);
+        Assert.Contains("Missing", log.ToString());
+    }
 }
