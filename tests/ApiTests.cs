@@ -72,6 +72,26 @@ public unsafe class ApiTests
     }
 
     [Fact]
+    public void CreateReusesTheLiveFormAndReplacesAClosedOne()
+    {
+        ManagedProxy.app_ = NewApplication();
+        var form = FormulaForm.Create(typeof(FormulaForm));
+        Assert.False(form.IsDisposed);
+        Assert.Same(ManagedProxy.app_, form.App);
+        Assert.Same(form, FormulaForm.Create(typeof(FormulaForm)));
+
+        Assert.True(SpinWait.SpinUntil(() => form.IsHandleCreated, 10000));
+        form.Invoke(new Action(form.Close));
+        Assert.True(SpinWait.SpinUntil(() => form.IsDisposed, 10000));
+
+        var next = FormulaForm.Create(typeof(FormulaForm));
+        Assert.NotSame(form, next);
+        Assert.False(next.IsDisposed);
+        Assert.True(SpinWait.SpinUntil(() => next.IsHandleCreated, 10000));
+        next.Invoke(new Action(next.Close));
+    }
+
+    [Fact]
     public void ExampleHostLoadsBindsSetsGetsAndCalls()
     {
         var output = Console.Out;

@@ -49,6 +49,7 @@ namespace fox.api
                 return Instance;
 			}
 			FormType = t;
+            Instance = null;
 
             Thread thread = new Thread(new ThreadStart(FormThread));
             // Windows Forms needs an STA thread.
@@ -70,8 +71,10 @@ namespace fox.api
         {
             // t must derive from FormulaForm and have a public parameterless constructor, or the
             // creation or the cast throws.
-            Instance = (FormulaForm)FormType.InvokeMember(null, BindingFlags.CreateInstance, null, null, null);
-            Instance.SetApplication( ManagedProxy.app_ );
+            var form = (FormulaForm)FormType.InvokeMember(null, BindingFlags.CreateInstance, null, null, null);
+            form.SetApplication( ManagedProxy.app_ );
+            // Assigned only once the form has its application, since Create returns it then.
+            Instance = form;
 
             // Blocks this thread until the form closes. Other threads must use Invoke to reach the
             // form.
