@@ -38,7 +38,7 @@ namespace std
         private int end_;
 
         /// <summary>
-        /// count empty slots.
+        /// Maps count empty slots.
         /// </summary>
         public deque(int count)
         {
