@@ -136,9 +136,8 @@ abstract unsafe partial class ManagedProxyBase : IDisposable
     {
         var parameters = new System.CodeDom.Compiler.CompilerParameters(new[] { "System.dll", "System.Drawing.dll", "System.Windows.Forms.dll", Assembly.GetExecutingAssembly().Location });
         parameters.GenerateInMemory = true;
-        foreach (var import in ParseAndRemoveImport(strScript))
+        foreach (var import in ParseAndRemoveImport(ref strScript))
         {
-            strScript = strScript.Replace(import, "");
             var dll = SearchDllFormApp(import.Substring("import".Length).Trim(), fmlName);
             parameters.ReferencedAssemblies.Add(IsManagedDll(dll) ? dll : CallTlbImp(dll));
         }
@@ -162,14 +161,14 @@ abstract unsafe partial class ManagedProxyBase : IDisposable
     #region 接受外部程序集
 
     /// <summary>
-    /// Matches "using" (any case) plus whitespace up to the end of the line, splits on ';' and
-    /// re-adds ';' to each non-empty piece. For example, "using A; using B;" gives "using A;" and "
-    /// using B;".
+    /// Matches a line that starts with "using" (any case) plus whitespace, but not a using
+    /// statement, up to the end of the line, splits on ';' and re-adds ';' to each piece that is not
+    /// blank. For example, "using A; using B;" gives "using A;" and " using B;".
     /// </summary>
     public static string[] ParseUsing(string strScript)
     {
         List<string> all_using = new List<string>();
-        System.Text.RegularExpressions.Regex re = new System.Text.RegularExpressions.Regex(@"using(\s)+.+", RegexOptions.IgnoreCase);
+        System.Text.RegularExpressions.Regex re = new System.Text.RegularExpressions.Regex(@"(?<=^[ \t]*)using(\s)+[^(\s].+", RegexOptions.IgnoreCase | RegexOptions.Multiline);
         MatchCollection matchCollection = re.Matches(strScript);
         for (int j = 0; j < matchCollection.Count; j++)
         {
@@ -177,7 +176,7 @@ abstract unsafe partial class ManagedProxyBase : IDisposable
             string[] all_Using = all_using_str.Split(new char[] { ';' });
             for (int i = 0; i < all_Using.Length; i++)
             {
-                if (all_Using[i] != "" && all_Using[i] != ";")
+                if (all_Using[i].Trim() != "" && all_Using[i] != ";")
                 {
                     all_using.Add(all_Using[i]+";");
 
@@ -187,11 +186,12 @@ abstract unsafe partial class ManagedProxyBase : IDisposable
         return all_using.ToArray();
     }
     /// <summary>
-    /// Each entry is the whole matched line, keyword included, up to the end of the line.
+    /// Each entry is a line that starts with "import", from the keyword up to the end of the line.
+    /// The entries are removed from the caller's script.
     /// </summary>
-    public static string[] ParseAndRemoveImport(string strScript)
+    public static string[] ParseAndRemoveImport(ref string strScript)
     {
-        System.Text.RegularExpressions.Regex import = new System.Text.RegularExpressions.Regex(@"import(\s)+.+", RegexOptions.IgnoreCase);
+        System.Text.RegularExpressions.Regex import = new System.Text.RegularExpressions.Regex(@"(?<=^[ \t]*)import(\s)+.+", RegexOptions.IgnoreCase | RegexOptions.Multiline);
         MatchCollection import_cl = import.Matches(strScript);
         string[] external_Paths = new string[import_cl.Count];//存储外部dll 地址
         string impor;
@@ -252,6 +252,7 @@ abstract unsafe partial class ManagedProxyBase : IDisposable
             pro.StartInfo.UseShellExecute = false;
             pro.Start();
             pro.WaitForExit();
+            pro.Dispose();
         }
         catch (Exception)
         {
@@ -275,6 +276,7 @@ abstract unsafe partial class ManagedProxyBase : IDisposable
             pro.StartInfo.UseShellExecute = false;
             pro.Start();
             pro.WaitForExit();
+            pro.Dispose();
             if (File.Exists(strTlbImpDll))
             {
                 return strTlbImpDll;

@@ -139,7 +139,10 @@ public unsafe class ProxyTests
     public void ScriptParsingRules()
     {
         Assert.Equal(new[] { "using A;", " using B;", "USING C;" }, ManagedProxyBase.ParseUsing("using A; using B;\nint x;\nUSING C;"));
-        Assert.Equal(new[] { "import a.dll", "IMPORT  b.dll" }, ManagedProxyBase.ParseAndRemoveImport("import a.dll\nIMPORT  b.dll\nint x;"));
+        Assert.Equal(new[] { "using A;" }, ManagedProxyBase.ParseUsing("using A;\r\n// sum using closes\r\nusing (r) { }"));
+        var script = "import a.dll\n  IMPORT  b.dll\n// import prices\nint x;";
+        Assert.Equal(new[] { "import a.dll", "IMPORT  b.dll" }, ManagedProxyBase.ParseAndRemoveImport(ref script));
+        Assert.Equal("\n  \n// import prices\nint x;", script);
         Assert.True(ManagedProxyBase.IsFunctionScriptMode("class formula12345 {}"));
         Assert.False(ManagedProxyBase.IsFunctionScriptMode("class Formula1234 {}"));
     }
