@@ -39,7 +39,7 @@ public static unsafe class Program
                 {
                     var propertyName = new basic_string(step.Substring(0, equals));
                     var value = new any();
-                    Module1.toAny(Value(step.Substring(equals + 1)), &value, 0);
+                    AnyConverter.toAny(Value(step.Substring(equals + 1)), &value, 0);
                     proxy.setProperty(&propertyName, &value);
                     output.WriteLine(step);
                 }
@@ -53,7 +53,7 @@ public static unsafe class Program
                     var propertyName = new basic_string(step);
                     var value = new any();
                     proxy.getProperty(&propertyName, &value);
-                    output.WriteLine(step + " = " + Module1.toObject(&value));
+                    output.WriteLine(step + " = " + AnyConverter.toObject(&value));
                 }
             }
             return 0;
@@ -71,11 +71,11 @@ public static unsafe class Program
         var @params = new deque(arguments.Length);
         for (int i = 0; i < arguments.Length; i++)
         {
-            Module1.toAny(arguments[i], @params.at(i), 0);
+            AnyConverter.toAny(arguments[i], @params.at(i), 0);
         }
         var result = new any();
         proxy.invoke(&functionName, &@params, &result);
-        return Module1.toObject(&result);
+        return AnyConverter.toObject(&result);
     }
 
     private static object Value(string text)

@@ -17,7 +17,7 @@ abstract unsafe partial class ManagedProxyBase : IDisposable
     /// </summary>
     public void setProperty(basic_string* propertyName, any* value)
     {
-        var paramValue = new object[] { Module1.toObject(value) };
+        var paramValue = new object[] { AnyConverter.toObject(value) };
         invokeFunction(new string(propertyName->c_str()), paramValue, BindingFlags.SetProperty | BindingFlags.Public);
     }
 
@@ -28,7 +28,7 @@ abstract unsafe partial class ManagedProxyBase : IDisposable
     {
         var funcName = new string(propertyName->c_str());
         var returnValue = invokeFunction(funcName, null, BindingFlags.GetProperty | BindingFlags.Public);
-        Module1.toAny(returnValue, value, 0);
+        AnyConverter.toAny(returnValue, value, 0);
     }
 
     /// <summary>
@@ -43,7 +43,7 @@ abstract unsafe partial class ManagedProxyBase : IDisposable
         var functionInfo = getManagedType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.Static | BindingFlags.FlattenHierarchy)
             .First(m => m.Name == funcName && m.GetParameters().Length == paramValue.Length);
         retrieveOutputParameters(functionInfo, paramValue, @params);
-        Module1.toAny(returnValue, result, 0);
+        AnyConverter.toAny(returnValue, result, 0);
     }
 
     /// <summary>
@@ -59,7 +59,7 @@ abstract unsafe partial class ManagedProxyBase : IDisposable
         while (idx < size)
         {
             var p = (any*)(first + idx * 4);
-            result[idx] = Module1.toObject(p);
+            result[idx] = AnyConverter.toObject(p);
             ++idx;
         }
 
@@ -107,7 +107,7 @@ abstract unsafe partial class ManagedProxyBase : IDisposable
             {
                 // Each slot is 4 bytes from the deque's start address, as in cliArrayFromAnyArray.
                 var anyValue = (any*)(*(int*)inputParams + value.Position * 4);
-                Module1.toAny(@params[value.Position], anyValue, 0);
+                AnyConverter.toAny(@params[value.Position], anyValue, 0);
             }
         }
     }

@@ -2,7 +2,7 @@
 namespace boost
 {
     /// <summary>
-    /// One 4-byte word: a GCHandle (as an int) to the boxed value held, 0 when empty. Module1
+    /// One 4-byte word: a GCHandle (as an int) to the boxed value held, 0 when empty. AnyConverter
     /// reads and writes it.
     /// </summary>
     public struct any

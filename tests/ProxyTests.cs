@@ -47,25 +47,25 @@ public unsafe class ProxyTests
     public void PropertiesOfADllFormulaAreSetAndReadInAnys()
     {
         var arguments = new deque(1);
-        Module1.toAny(5, arguments.at(0), 0);
+        AnyConverter.toAny(5, arguments.at(0), 0);
         var proxy = SampleProxy(arguments);
 
         var number = new basic_string("Number");
         var text = new basic_string("Text");
         var value = new any();
         proxy.getProperty(&number, &value);
-        Assert.Equal(5, Module1.toObject(&value));
+        Assert.Equal(5, AnyConverter.toObject(&value));
 
-        Module1.toAny(7, &value, 0);
+        AnyConverter.toAny(7, &value, 0);
         proxy.setProperty(&number, &value);
-        Module1.toAny("abc", &value, 0);
+        AnyConverter.toAny("abc", &value, 0);
         proxy.setProperty(&text, &value);
 
         proxy.getProperty(&number, &value);
         Assert.Equal(7, Held(value));
         proxy.getProperty(&text, &value);
         Assert.IsType<basic_string>(Held(value));
-        Assert.Equal("abc", Module1.toObject(&value));
+        Assert.Equal("abc", AnyConverter.toObject(&value));
     }
 
     [Fact]
@@ -77,12 +77,12 @@ public unsafe class ProxyTests
         var proxy = new ManagedStaticProxy(&dll, &type, &fml);
         var shared = new basic_string("Shared");
         var value = new any();
-        Module1.toAny(11, &value, 0);
+        AnyConverter.toAny(11, &value, 0);
         proxy.setProperty(&shared, &value);
         Assert.Equal(11, SampleFormula.Shared);
-        Module1.toAny(null, &value, 0);
+        AnyConverter.toAny(null, &value, 0);
         proxy.getProperty(&shared, &value);
-        Assert.Equal(11, Module1.toObject(&value));
+        Assert.Equal(11, AnyConverter.toObject(&value));
     }
 
     [Fact]
@@ -91,16 +91,16 @@ public unsafe class ProxyTests
         var proxy = SampleProxy(new deque(0));
         var divide = new basic_string("Divide");
         var arguments = new deque(4);
-        Module1.toAny(7, arguments.at(0), 0);
-        Module1.toAny(2, arguments.at(1), 0);
-        Module1.toAny(4, arguments.at(3), 0);
+        AnyConverter.toAny(7, arguments.at(0), 0);
+        AnyConverter.toAny(2, arguments.at(1), 0);
+        AnyConverter.toAny(4, arguments.at(3), 0);
         var result = new any();
         proxy.invoke(&divide, &arguments, &result);
 
-        Assert.Equal(3, Module1.toObject(&result));
-        Assert.Equal(7, Module1.toObject(arguments.at(0)));
-        Assert.Equal(1, Module1.toObject(arguments.at(2)));
-        Assert.Equal(5, Module1.toObject(arguments.at(3)));
+        Assert.Equal(3, AnyConverter.toObject(&result));
+        Assert.Equal(7, AnyConverter.toObject(arguments.at(0)));
+        Assert.Equal(1, AnyConverter.toObject(arguments.at(2)));
+        Assert.Equal(5, AnyConverter.toObject(arguments.at(3)));
     }
 
     [Fact]
@@ -114,7 +114,7 @@ public unsafe class ProxyTests
         var build = new basic_string("Build");
         var result = new any();
         proxy.invoke(&build, &noArguments, &result);
-        Assert.Equal("abc", Module1.toObject(&result));
+        Assert.Equal("abc", AnyConverter.toObject(&result));
     }
 
     [Fact]

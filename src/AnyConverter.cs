@@ -7,7 +7,7 @@ using std;
 /// Converts between the host's any values and managed objects. An any holds a GCHandle to its
 /// value; a host string is a basic_string, which becomes a System.String and back.
 /// </summary>
-unsafe static class Module1
+unsafe static class AnyConverter
 {
     /// <summary>
     /// Null for an empty any.
