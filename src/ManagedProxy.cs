@@ -69,9 +69,9 @@ unsafe class ManagedProxy : ManagedProxyBase
         var proxyPtr = new IntPtr(ptr2ManagedObject_);
         var proxyObject = GCHandle.FromIntPtr(proxyPtr);
 
-        var tableType = proxyObject.Target.GetType();
+        var managedType = proxyObject.Target.GetType();
 
-        return tableType;
+        return managedType;
     }
 
     public void SetIFormula( fox.api.IFormula* p )
@@ -88,21 +88,18 @@ unsafe class ManagedProxy : ManagedProxyBase
     {
         var proxyPtr = new IntPtr(ptr2ManagedObject_);
         var proxyObject = GCHandle.FromIntPtr(proxyPtr);
-        var tableInst = proxyObject.Target;
+        var managedObject = proxyObject.Target;
 
-        var proxyPtr2 = new IntPtr(ptr2ManagedObject_);
-        var proxyObject2 = GCHandle.FromIntPtr(proxyPtr2);
-
-        var size = proxyObject2.Target.GetType();
+        var managedType = managedObject.GetType();
 
         // Instance, Static and FlattenHierarchy let the name resolve to instance or inherited
         // static members. The target is ignored for static ones.
-        var returnValue = size.InvokeMember(functionName,
+        var returnValue = managedType.InvokeMember(functionName,
 
                 bindingFlags | BindingFlags.Instance | BindingFlags.Public |
                                BindingFlags.Static | BindingFlags.FlattenHierarchy,
                 null,
-                tableInst,
+                managedObject,
                 @params);
 
         return returnValue;
@@ -112,8 +109,8 @@ unsafe class ManagedProxy : ManagedProxyBase
     {
         var proxyInstHandle = new IntPtr(ptr2ManagedObject_);
         var proxyObject = GCHandle.FromIntPtr(proxyInstHandle);
-        var tableObject = proxyObject.Target;
-        return tableObject;
+        var managedObject = proxyObject.Target;
+        return managedObject;
     }
 
     private void* nativePointerFromManagedObject(object instance)
