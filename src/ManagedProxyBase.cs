@@ -102,12 +102,12 @@ abstract unsafe partial class ManagedProxyBase : IDisposable
         var paramEtor = functionInfo.GetParameters().GetEnumerator();        
         while (paramEtor.MoveNext())
         {
-            var value = (ParameterInfo)paramEtor.Current;
-            if ((value.IsOut || value.ParameterType.IsByRef) && !value.IsRetval)
+            var parameter = (ParameterInfo)paramEtor.Current;
+            if ((parameter.IsOut || parameter.ParameterType.IsByRef) && !parameter.IsRetval)
             {
                 // Each slot is 4 bytes from the deque's start address, as in cliArrayFromAnyArray.
-                var anyValue = (any*)(*(int*)inputParams + value.Position * 4);
-                AnyConverter.toAny(@params[value.Position], anyValue, 0);
+                var anyValue = (any*)(*(int*)inputParams + parameter.Position * 4);
+                AnyConverter.toAny(@params[parameter.Position], anyValue, 0);
             }
         }
     }
@@ -173,12 +173,12 @@ abstract unsafe partial class ManagedProxyBase : IDisposable
         for (int j = 0; j < matchCollection.Count; j++)
         {
             string all_using_str = matchCollection[j].ToString();
-            string[] all_Using = all_using_str.Split(new char[] { ';' });
-            for (int i = 0; i < all_Using.Length; i++)
+            string[] using_pieces = all_using_str.Split(new char[] { ';' });
+            for (int i = 0; i < using_pieces.Length; i++)
             {
-                if (all_Using[i].Trim() != "" && all_Using[i] != ";")
+                if (using_pieces[i].Trim() != "" && using_pieces[i] != ";")
                 {
-                    all_using.Add(all_Using[i]+";");
+                    all_using.Add(using_pieces[i]+";");
 
                 }
             }
@@ -194,12 +194,12 @@ abstract unsafe partial class ManagedProxyBase : IDisposable
         System.Text.RegularExpressions.Regex import = new System.Text.RegularExpressions.Regex(@"(?<=^[ \t]*)import(\s)+.+", RegexOptions.IgnoreCase | RegexOptions.Multiline);
         MatchCollection import_cl = import.Matches(strScript);
         string[] external_Paths = new string[import_cl.Count];//存储外部dll 地址
-        string impor;
+        string import_line;
         for (int i = 0; i < import_cl.Count; i++)
         {
-            impor = import_cl[i].ToString();
-            external_Paths[i] = impor;
-            strScript = strScript.Replace(impor, "");
+            import_line = import_cl[i].ToString();
+            external_Paths[i] = import_line;
+            strScript = strScript.Replace(import_line, "");
         }
         return external_Paths;
     }
@@ -213,9 +213,9 @@ abstract unsafe partial class ManagedProxyBase : IDisposable
     {
         // True when the script contains "Formula" (any case) followed by five or more digits, e.g.
         // "formula12345".
-        System.Text.RegularExpressions.Regex import_re = new System.Text.RegularExpressions.Regex(@"Formula\d{5,}", RegexOptions.IgnoreCase);
-        MatchCollection import_cl = import_re.Matches(strScript);
-        if (import_cl.Count > 0)
+        System.Text.RegularExpressions.Regex formula_re = new System.Text.RegularExpressions.Regex(@"Formula\d{5,}", RegexOptions.IgnoreCase);
+        MatchCollection formula_cl = formula_re.Matches(strScript);
+        if (formula_cl.Count > 0)
             return true;
         else
             return false;
@@ -246,8 +246,8 @@ abstract unsafe partial class ManagedProxyBase : IDisposable
         {
             Process pro = new Process();
             pro.StartInfo.FileName = "Regsvr32.exe";
-            String str = "\"";
-            pro.StartInfo.Arguments = "/s " + str + strDll + str;
+            String quote = "\"";
+            pro.StartInfo.Arguments = "/s " + quote + strDll + quote;
             pro.StartInfo.CreateNoWindow = true;
             pro.StartInfo.UseShellExecute = false;
             pro.Start();
@@ -270,8 +270,8 @@ abstract unsafe partial class ManagedProxyBase : IDisposable
             ManagedProxyBase.RegSvr32(strDll);
             Process pro = new Process();
             pro.StartInfo.FileName = ManagedProxyBase.GetAppPath() + "\\tlbimp.exe";
-            String str = "\"";
-            pro.StartInfo.Arguments = str + strDll + str + " /out:" + str + strTlbImpDll + str;
+            String quote = "\"";
+            pro.StartInfo.Arguments = quote + strDll + quote + " /out:" + quote + strTlbImpDll + quote;
             pro.StartInfo.CreateNoWindow = true;
             pro.StartInfo.UseShellExecute = false;
             pro.Start();
