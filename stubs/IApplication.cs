@@ -28,8 +28,8 @@ namespace fox.api
             foreach (var line in File.ReadAllLines(Path.Combine("history", longCode + "_" + period + ".csv")))
             {
                 var fields = line.Split(',');
-                var v = fields.Skip(1).Select(f => float.Parse(f, CultureInfo.InvariantCulture)).ToArray();
-                bars.Add(new HistoryData(DateTime.Parse(fields[0], CultureInfo.InvariantCulture), v[0], v[1], v[2], v[3], v[4], v[5], v[6], v[7]));
+                var values = fields.Skip(1).Select(f => float.Parse(f, CultureInfo.InvariantCulture)).ToArray();
+                bars.Add(new HistoryData(DateTime.Parse(fields[0], CultureInfo.InvariantCulture), values[0], values[1], values[2], values[3], values[4], values[5], values[6], values[7]));
             }
             return bars;
         }
